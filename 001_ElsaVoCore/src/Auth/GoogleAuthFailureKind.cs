@@ -1,6 +1,7 @@
 namespace ElsaVo.Core.Auth;
 
 /// <summary>
+/// 桌面端 Google 登录失败的可区分类型，供上层分类提示。
 /// Google 登录/绑定/解绑失败的分类，引用 RFC 8252 §7.3 的端口耗尽路径。
 /// ViewModel / AccountPage 据此映射为带操作指引的 i18n 文案。
 /// </summary>

@@ -10,18 +10,6 @@ namespace ElsaVo.Core.Auth;
 /// <summary>桌面端 Google ID Token 授权凭据。</summary>
 public sealed record GoogleDesktopAuthResult(string IdToken, string Nonce);
 
-/// <summary>桌面端 Google 登录失败的可区分类型，供上层分类提示。</summary>
-public enum GoogleAuthFailureKind
-{
-    NotConfigured,
-    PortExhausted,
-    BrowserLaunchFailed,
-    Timeout,
-    UserCancelled,
-    StateMismatch,
-    TokenExchangeFailed,
-}
-
 /// <summary>
 /// Kind lets callers choose a message without parsing the text.
 /// </summary>

@@ -84,10 +84,10 @@ public interface IAuthService
     void ClearConfigCache();
 
     /// <summary>
-    /// Signal is true when the server asks this client to disconnect; Reason carries the server's
+    /// Disconnect is true when the server asks this client to disconnect; Reason carries the server's
     /// text for display.
     /// </summary>
-    Task<(bool Signal, string Reason)> CheckDisconnectSignalAsync();
+    Task<(bool Disconnect, string Reason)> CheckDisconnectSignalAsync();
 
     /// <summary>
     /// Captcha id and code are optional and only sent when the server has asked for a captcha.

@@ -13,6 +13,10 @@ public sealed record AccountLoginResponse(
     [property: JsonPropertyName("expireAt")] long ExpireAt,
     [property: JsonPropertyName("deviceToken")] string? DeviceToken = null);
 
+/// <summary>
+/// CaptchaId and CaptchaCode are nullable, so a request can carry a username with no captcha
+/// values. Their JSON names are fixed by the attributes, not by the naming policy.
+/// </summary>
 public sealed record PasswordResetRequestDto(
     [property: JsonPropertyName("username")] string? Username,
     [property: JsonPropertyName("captchaId")] string? CaptchaId = null,

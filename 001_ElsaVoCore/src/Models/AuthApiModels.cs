@@ -44,9 +44,6 @@ public sealed record GoogleBindRequest(
     [property: JsonPropertyName("idToken")] string IdToken,
     [property: JsonPropertyName("password")] string? Password = null);
 
-public sealed record GoogleUnbindRequest(
-    [property: JsonPropertyName("password")] string? Password = null);
-
 public sealed record GoogleBindResponse(
     [property: JsonPropertyName("success")] bool Success = false,
     [property: JsonPropertyName("bound")] bool Bound = false,

@@ -25,6 +25,44 @@ public class RemoteConfig
     public List<NotificationItem> Notifications { get; set; } = [];
 }
 
+/// <summary>客户端更新信息（云端配置 app 字段）。</summary>
+public class AppUpdateInfo
+{
+    public string LatestVersion { get; set; } = "";
+    public string DownloadUrl { get; set; } = "";
+    public bool ForceUpdate { get; set; }
+    public string UpdateMessage { get; set; } = "";
+    public string Sha256Hash { get; set; } = "";
+}
+
+/// <summary>节点配置（云端配置 servers 数组的一项）。</summary>
+public class ServerConfig
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Country { get; set; } = "";
+    public string Address { get; set; } = "";
+    public int Port { get; set; }
+    public string Protocol { get; set; } = "";
+    public string Uuid { get; set; } = "";
+    public string Flow { get; set; } = "";
+    public string Encryption { get; set; } = "";
+    public string Network { get; set; } = "";
+    public string Security { get; set; } = "";
+    public string PublicKey { get; set; } = "";
+    public string Fingerprint { get; set; } = "";
+    public string ServerName { get; set; } = "";
+    public string ShortId { get; set; } = "";
+    public string SpiderX { get; set; } = "/";
+    public bool IsRecommend { get; set; }
+    // Hysteria 2
+    public string Password { get; set; } = "";
+    public int UpMbps { get; set; } = 100;
+    public int DownMbps { get; set; } = 100;
+    public string ObfsType { get; set; } = "";
+    public string ObfsPassword { get; set; } = "";
+}
+
 /// <summary>远程踢下线信号</summary>
 public class DisconnectSignal
 {

@@ -13,3 +13,12 @@ public enum VpnState
     Disconnected,
     Error,
 }
+
+/// <summary>流量统计：累计字节数与距上次更新的增量（字节/次）。</summary>
+public class TrafficData
+{
+    public long UploadBytes { get; set; }
+    public long DownloadBytes { get; set; }
+    public long UploadSpeed { get; set; }
+    public long DownloadSpeed { get; set; }
+}
