@@ -69,6 +69,13 @@ public sealed record Client(VpnApiClient Api, AuthService Auth, StandIn StandIn)
             emailCode ?? StandIn.Backend.LastCodeFor(email), id, code);
     }
 
+    /// <summary>A registered account whose paid time a test-made card code extended.</summary>
+    public async Task PaidAccountAsync(string username, string password = "secret1")
+    {
+        Assert.True(await RegisterAccountAsync(username, password));
+        await Auth.ActivateAsync(StandIn.Backend.CreateCardCode(30));
+    }
+
     public async Task<bool> LoginAsync(string username, string password)
     {
         var (id, code) = await CaptchaAsync();

@@ -1,0 +1,85 @@
+using ElsaVo.Core.Api;
+
+namespace ElsaVo.Core.Tests;
+
+public class AccountControlTests
+{
+    [Fact]
+    public async Task DisconnectSignal_ReportedOnceThenCleared()
+    {
+        await using var standIn = await StandIn.StartAsync();
+        var client = standIn.NewClient();
+        await client.PaidAccountAsync("leo");
+        standIn.Backend.RaiseDisconnect(client.Auth.Uid!, "管理员强制下线");
+
+        Assert.Equal((true, "管理员强制下线"), await client.Auth.CheckDisconnectSignalAsync());
+        Assert.Equal((false, ""), await client.Auth.CheckDisconnectSignalAsync());
+    }
+
+    [Fact]
+    public async Task Unbind_OncePer24Hours_StatusAgrees()
+    {
+        await using var standIn = await StandIn.StartAsync();
+        var client = standIn.NewClient();
+        // The device registered itself before the account login, so it has a device id to unbind.
+        Assert.True(await client.Auth.EnsureRegisteredAsync());
+        await client.PaidAccountAsync("mia");
+        Assert.True((await client.Auth.GetUnbindStatusAsync()).CanUnbind);
+
+        Assert.True((await client.Auth.UnbindDeviceAsync()).Success);
+        Assert.True((await client.Auth.CheckDisconnectSignalAsync()).Disconnect);
+
+        Assert.True(await client.LoginAsync("mia", "secret1"));
+        var refused = await client.Auth.UnbindDeviceAsync();
+        Assert.False(refused.Success);
+        Assert.InRange(refused.RemainingSeconds, 86000, 86400);
+        var status = await client.Auth.GetUnbindStatusAsync();
+        Assert.False(status.CanUnbind);
+        Assert.Equal(status.LastUnbindAt + 86400, status.NextUnbindAt);
+        Assert.InRange(status.RemainingSeconds, 86000, 86400);
+    }
+
+    [Fact]
+    public async Task SessionExpired_RaisedWhenTokenRevoked_NotByLoginFailure()
+    {
+        await using var standIn = await StandIn.StartAsync();
+        var client = standIn.NewClient();
+        Assert.True(await client.Auth.EnsureRegisteredAsync());
+        await client.PaidAccountAsync("nina");
+        var raised = 0;
+        void OnExpired() => raised++;
+        VpnApiClient.SessionExpired += OnExpired;
+        try
+        {
+            Assert.False(await standIn.NewClient().LoginAsync("nina", "wrong-password"));
+            Assert.Equal(0, raised);
+
+            Assert.True((await client.Auth.UnbindDeviceAsync()).Success);
+            await Assert.ThrowsAsync<AuthException>(() => client.Auth.GetStatusAsync());
+            Assert.Equal(1, raised);
+        }
+        finally
+        {
+            VpnApiClient.SessionExpired -= OnExpired;
+        }
+    }
+
+    [Fact]
+    public async Task Logout_ClearsSessionAndUserFile_KeepsDeviceId()
+    {
+        await using var standIn = await StandIn.StartAsync();
+        var dir = StandIn.TempDir();
+        var client = standIn.NewClient(dir);
+        await client.PaidAccountAsync("olga");
+        await client.Auth.GetConfigAsync();
+        var deviceId = client.Auth.DeviceId;
+
+        client.Auth.Logout();
+        Assert.Null(client.Auth.Uid);
+        Assert.Null(client.Auth.Token);
+        Assert.False(client.Auth.IsAccountUser);
+        Assert.False(File.Exists(Path.Combine(dir, "user.json")));
+        Assert.Empty(Directory.GetFiles(dir, "config_cache*.json"));
+        Assert.Equal(deviceId, client.Auth.DeviceId);
+    }
+}
