@@ -11,5 +11,9 @@ if (string.IsNullOrEmpty(appSecret) || string.IsNullOrEmpty(aesKey))
     return 1;
 }
 
-new StandInBackend(appSecret, aesKey).Build(args).Run();
+var backend = new StandInBackend(appSecret, aesKey);
+// The sign-in stand-in accepts the client id the App is given (LANVEREL_GOOGLE_CLIENT_ID).
+var googleClientId = Environment.GetEnvironmentVariable("LANVEREL_GOOGLE_CLIENT_ID");
+if (!string.IsNullOrEmpty(googleClientId)) backend.GoogleClientId = googleClientId;
+backend.Build(args).Run();
 return 0;

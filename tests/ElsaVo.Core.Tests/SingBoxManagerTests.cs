@@ -9,12 +9,7 @@ namespace ElsaVo.Core.Tests;
 /// <summary>SingBoxManager with a VpnStateManager, as App.g.cs joins them, running the sing-box stand-in.</summary>
 public class SingBoxManagerTests
 {
-    private static string StandInPath()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "ElsaVo.slnx"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "stubs", "sing-box", "sing-box");
-    }
+    private static string StandInPath() => StandIn.RepoFile("stubs", "sing-box", "sing-box");
 
     private static bool TunExists() => NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == "ElsaVo");
 

@@ -39,6 +39,13 @@ public sealed class StandIn : IAsyncDisposable
         return standIn;
     }
 
+    public static string RepoFile(params string[] parts)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "ElsaVo.slnx"))) dir = dir.Parent!;
+        return Path.Combine([dir.FullName, .. parts]);
+    }
+
     public static string TempDir() => Directory.CreateTempSubdirectory("elsavo-test-").FullName;
 
     public Client NewClient(string? dataDir = null)

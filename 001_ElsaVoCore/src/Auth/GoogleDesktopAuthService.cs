@@ -31,8 +31,8 @@ public sealed class GoogleAuthException : Exception
 /// </summary>
 public sealed class GoogleDesktopAuthService
 {
-    public const string AuthorizationEndpoint = "https://accounts.google.com/o/oauth2/v2/auth";
-    public const string TokenEndpoint = "https://oauth2.googleapis.com/token";
+    public static string AuthorizationEndpoint { get; set; } = "https://accounts.google.com/o/oauth2/v2/auth";
+    public static string TokenEndpoint { get; set; } = "https://oauth2.googleapis.com/token";
     private const string Scope = "openid email profile";
     private const int CallbackTimeoutSeconds = 300;
     private const int MaxPortAttempts = 10;
