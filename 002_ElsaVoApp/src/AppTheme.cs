@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
 using Microsoft.Win32;
+using ElsaVo.App.ViewModels;
 
 namespace ElsaVo.App;
 

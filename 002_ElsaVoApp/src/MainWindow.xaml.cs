@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         {
             UIElement newPage = active switch
             {
-                "Nodes" => new NodeListPage(_homeVm, embedded: true),
+                "Nodes" => new NodeListPage(_homeVm),
                 "Member" => new MemberPage(),
                 "Profile" => new SettingsPage(),
                 _ => new HomePage(_homeVm)
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
         _activePageKey = "Nodes";
         UpdateNavHighlight("Nodes", animate: true);
         UpdateBottomBarVisibility("Nodes");
-        SafeNavigate(() => new NodeListPage(_homeVm, embedded: true));
+        SafeNavigate(() => new NodeListPage(_homeVm));
     }
 
     private void NavMember_Click(object sender, RoutedEventArgs e)

@@ -36,7 +36,7 @@ namespace ElsaVo.App.Controls
         /// 返回 true 如果用户点"是"，false 如果点"否"或关闭。
         /// </summary>
         public static bool ShowConfirm(string title, string content, Window owner,
-            bool question = true)
+            bool question = true, bool isDanger = false)
         {
             var tcs = new TaskCompletionSource<bool>();
             var dialog = new AppDialog();
@@ -47,7 +47,9 @@ namespace ElsaVo.App.Controls
             dialog.DualBtnPanel.Visibility = Visibility.Visible;
             // Runs before CreateOverlay so the scroll limit uses the owner's current height.
             dialog.FitContentHeight(owner);
-            ApplyTheme(dialog, "#438FD0", "#F0F4FF");
+            // A danger action takes the red palette of the error dialog, its confirm button included.
+            ApplyTheme(dialog, isDanger ? "#E45B65" : "#438FD0", isDanger ? "#FEF2F2" : "#F0F4FF");
+            if (isDanger) dialog.YesBtn.Foreground = dialog.IconText.Foreground;
 
             var overlay = CreateOverlay(dialog, owner);
             dialog._overlay = overlay;

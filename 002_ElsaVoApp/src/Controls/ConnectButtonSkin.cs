@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using ElsaVo.App.ViewModels;
 
 namespace ElsaVo.App.Controls
 {

@@ -19,8 +19,8 @@ public partial class HomePage : UserControl
         Loaded += (_, _) => UpdateConnectVisualState();
         // Detach from the view model and the static theme event on unload; otherwise the static
         // event would keep this page alive.
-        Unloaded += (_, _) => { _vm.PropertyChanged -= OnVmPropertyChanged; Controls.AppTheme.ThemeChanged -= UpdateConnectVisualState; };
-        Controls.AppTheme.ThemeChanged += UpdateConnectVisualState;
+        Unloaded += (_, _) => { _vm.PropertyChanged -= OnVmPropertyChanged; AppTheme.ThemeChanged -= UpdateConnectVisualState; };
+        AppTheme.ThemeChanged += UpdateConnectVisualState;
     }
 
     internal void RefreshConnectVisual()
@@ -76,7 +76,7 @@ public partial class HomePage : UserControl
         App.Log($"HomePage: UpdateConnectVisualState kind={kind}, isConnected={isConnected}, isAnimating={isAnimating}");
 
         // ── 按钮皮肤 ──
-        var skin = Controls.ConnectButtonSkin.Create(kind, Controls.AppTheme.IsDarkMode);
+        var skin = Controls.ConnectButtonSkin.Create(kind, AppTheme.IsDarkMode);
 
         GlowEllipse.Fill = skin.Glow;
         GlowEllipse.Opacity = isConnected ? 0.95 : isAnimating ? 0.85 : 0.6;
@@ -96,7 +96,7 @@ public partial class HomePage : UserControl
         // ── 顶部盾牌颜色 ──
         HeaderShield.Fill = new System.Windows.Media.SolidColorBrush(
             (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(
-                isConnected ? (Controls.AppTheme.IsDarkMode ? "#2ED573" : "#20B56A") : "#8A94A0"));
+                isConnected ? (AppTheme.IsDarkMode ? "#2ED573" : "#20B56A") : "#8A94A0"));
 
         // ── 按钮底部投影 ──
         ButtonStack.Effect = new System.Windows.Media.Effects.DropShadowEffect
@@ -110,7 +110,7 @@ public partial class HomePage : UserControl
 
         // ── Pulse 扩散环颜色 ──
         var pulseColor = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(
-            isConnected ? (Controls.AppTheme.IsDarkMode ? "#2ED573" : "#20B56A") : "#76B7E8");
+            isConnected ? (AppTheme.IsDarkMode ? "#2ED573" : "#20B56A") : "#76B7E8");
         SetPulseRing(Pulse1, pulseColor);
         SetPulseRing(Pulse2, pulseColor);
         SetPulseRing(Pulse3, pulseColor);
@@ -172,7 +172,7 @@ public partial class HomePage : UserControl
     private void ServerSelector_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // Falls back to navigating the nearest Frame when the main window is not a MainWindow.
-        var nodeListPage = new NodeListPage(_vm, createWrapper: true);
+        var nodeListPage = new NodeListPage(_vm);
         if (System.Windows.Application.Current.MainWindow is MainWindow mainWindow)
         {
             mainWindow.NavigateToPage(nodeListPage);

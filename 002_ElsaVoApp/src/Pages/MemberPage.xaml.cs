@@ -293,7 +293,7 @@ public partial class MemberPage : UserControl
     {
         if (!AppDialog.ShowConfirm("绑定 Google 账号",
                 "将打开浏览器完成 Google 授权。\n绑定后该 Google 账号可登录当前账号，\n会员、流量与设备不受影响。",
-                owner, confirmDanger: true))
+                owner, isDanger: true))
             return;
 
         GoogleDesktopAuthResult result;
@@ -334,7 +334,7 @@ public partial class MemberPage : UserControl
     {
         if (!AppDialog.ShowConfirm("解绑 Google 账号",
                 "解绑后该 Google 账号将无法登录当前账号。\n会员、流量与节点权限不受影响。\n\n确定要解绑吗？",
-                owner, confirmDanger: true))
+                owner, isDanger: true))
             return;
 
         // Unbinding is refused when no password is set, since the Google sign-in would be the only
@@ -448,7 +448,7 @@ public partial class MemberPage : UserControl
 
     private void HandleLogout(Window owner)
     {
-        if (!AppDialog.ShowConfirm("退出登录", "确定要退出当前账号吗？\n退出后将断开VPN连接并关闭应用，下次启动需重新登录。", owner, confirmDanger: true))
+        if (!AppDialog.ShowConfirm("退出登录", "确定要退出当前账号吗？\n退出后将断开VPN连接并关闭应用，下次启动需重新登录。", owner, isDanger: true))
             return;
         try
         {

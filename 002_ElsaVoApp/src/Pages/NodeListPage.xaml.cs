@@ -14,9 +14,9 @@ public partial class NodeListPage : UserControl
     private NodeListViewModel? _vm;
 
     /// <summary>
-    /// returnToHomeOnSelect is not read; a selection always goes back to the home page.
+    /// A selection always goes back to the home page.
     /// </summary>
-    public NodeListPage(HomeViewModel homeVm, bool returnToHomeOnSelect = true)
+    public NodeListPage(HomeViewModel homeVm)
     {
         InitializeComponent();
         _homeVm = homeVm;

@@ -445,7 +445,7 @@ public partial class LoginWindow : Window
             var base64 = result.Base64Image;
             // The service may return a data URI such as "data:image/png;base64,AAAA"; everything
             // up to and including the first comma is dropped so that only "AAAA" is decoded.
-            if (base64.Contains(',')) base64 = base64[base64.IndexOf(',')+1..];
+            if (base64.Contains(',')) base64 = base64[(base64.IndexOf(',')+1)..];
 
             var bytes = Convert.FromBase64String(base64);
             using var stream = new MemoryStream(bytes);
