@@ -20,10 +20,10 @@ public class AccountControlTests
     public async Task Unbind_OncePer24Hours_StatusAgrees()
     {
         await using var standIn = await StandIn.StartAsync();
+        await standIn.NewClient().PaidAccountAsync("mia");
+        // A fresh install logs in first, as the App's login window does, and gets a device to unbind.
         var client = standIn.NewClient();
-        // The device registered itself before the account login, so it has a device id to unbind.
-        Assert.True(await client.Auth.EnsureRegisteredAsync());
-        await client.PaidAccountAsync("mia");
+        Assert.True(await client.LoginAsync("mia", "secret1"));
         Assert.True((await client.Auth.GetUnbindStatusAsync()).CanUnbind);
 
         Assert.True((await client.Auth.UnbindDeviceAsync()).Success);
@@ -44,7 +44,6 @@ public class AccountControlTests
     {
         await using var standIn = await StandIn.StartAsync();
         var client = standIn.NewClient();
-        Assert.True(await client.Auth.EnsureRegisteredAsync());
         await client.PaidAccountAsync("nina");
         var raised = 0;
         void OnExpired() => raised++;
@@ -73,6 +72,7 @@ public class AccountControlTests
         await client.PaidAccountAsync("olga");
         await client.Auth.GetConfigAsync();
         var deviceId = client.Auth.DeviceId;
+        Assert.NotNull(deviceId);
 
         client.Auth.Logout();
         Assert.Null(client.Auth.Uid);

@@ -427,7 +427,12 @@ public class AuthService : IAuthService
         LastError = null;
         try
         {
-            // Passes the current deviceId, which may still be null on a fresh install.
+            // A fresh install has no device identity yet; it is created here, as for Google sign-in.
+            if (string.IsNullOrEmpty(_deviceId))
+            {
+                _deviceId = GenerateDeviceId();
+                _password = Guid.NewGuid().ToString();
+            }
             var response = await _api.RegisterAccountAsync(username, password, email, emailCode, _deviceId, null, captchaId, captchaCode);
             Uid = response.Uid;
             ExpireAt = response.ExpireAt;
@@ -438,6 +443,7 @@ public class AuthService : IAuthService
             if (!string.IsNullOrEmpty(response.DeviceToken))
                 _deviceToken = response.DeviceToken;
             SaveUser();
+            WriteRegistryValue(RegistryDeviceIdName, _deviceId!);
             return true;
         }
         catch (Exception ex)
@@ -453,6 +459,12 @@ public class AuthService : IAuthService
         LastErrorCode = null;
         try
         {
+            // A fresh install has no device identity yet; it is created here, as for Google sign-in.
+            if (string.IsNullOrEmpty(_deviceId))
+            {
+                _deviceId = GenerateDeviceId();
+                _password = Guid.NewGuid().ToString();
+            }
             var response = await _api.LoginAccountAsync(username, password, _deviceId, null, captchaId, captchaCode);
             Uid = response.Uid;
             ExpireAt = response.ExpireAt;
@@ -462,6 +474,7 @@ public class AuthService : IAuthService
             if (!string.IsNullOrEmpty(response.DeviceToken))
                 _deviceToken = response.DeviceToken;
             SaveUser();
+            WriteRegistryValue(RegistryDeviceIdName, _deviceId!);
 
             // 上报登录成功
             ErrorReporter.SetUserId(Uid);
