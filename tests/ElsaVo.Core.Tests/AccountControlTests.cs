@@ -5,14 +5,17 @@ namespace ElsaVo.Core.Tests;
 public class AccountControlTests
 {
     [Fact]
-    public async Task DisconnectSignal_ReportedOnceThenCleared()
+    public async Task DisconnectSignal_ReportedToPollsInARow_UntilItLapses()
     {
         await using var standIn = await StandIn.StartAsync();
         var client = standIn.NewClient();
         await client.PaidAccountAsync("leo");
-        standIn.Backend.RaiseDisconnect(client.Auth.Uid!, "管理员强制下线");
+        standIn.Backend.RaiseDisconnect(client.Auth.Uid!, "管理员强制下线", TimeSpan.FromSeconds(1));
 
+        // The App stops the VPN only after two positive polls in a row.
         Assert.Equal((true, "管理员强制下线"), await client.Auth.CheckDisconnectSignalAsync());
+        Assert.Equal((true, "管理员强制下线"), await client.Auth.CheckDisconnectSignalAsync());
+        await Task.Delay(1100);
         Assert.Equal((false, ""), await client.Auth.CheckDisconnectSignalAsync());
     }
 
@@ -27,7 +30,6 @@ public class AccountControlTests
         Assert.True((await client.Auth.GetUnbindStatusAsync()).CanUnbind);
 
         Assert.True((await client.Auth.UnbindDeviceAsync()).Success);
-        Assert.True((await client.Auth.CheckDisconnectSignalAsync()).Disconnect);
 
         Assert.True(await client.LoginAsync("mia", "secret1"));
         var refused = await client.Auth.UnbindDeviceAsync();
