@@ -376,6 +376,10 @@ private const long MaxLogSizeBytes = 10 * 1024 * 1024;
             if (!string.IsNullOrEmpty(envGoogleClientId)) GoogleDesktopClientId = envGoogleClientId;
             var envGoogleClientSecret = System.Environment.GetEnvironmentVariable("LANVEREL_GOOGLE_CLIENT_SECRET");
             if (!string.IsNullOrEmpty(envGoogleClientSecret)) GoogleDesktopClientSecret = envGoogleClientSecret;
+            var envGoogleAuthUrl = System.Environment.GetEnvironmentVariable("LANVEREL_GOOGLE_AUTH_URL");
+            if (!string.IsNullOrEmpty(envGoogleAuthUrl)) ElsaVo.Core.Auth.GoogleDesktopAuthService.AuthorizationEndpoint = envGoogleAuthUrl;
+            var envGoogleTokenUrl = System.Environment.GetEnvironmentVariable("LANVEREL_GOOGLE_TOKEN_URL");
+            if (!string.IsNullOrEmpty(envGoogleTokenUrl)) ElsaVo.Core.Auth.GoogleDesktopAuthService.TokenEndpoint = envGoogleTokenUrl;
 
             // 将 AesKey 设置为进程环境变量，供 SingBoxManager 读取（密钥不在进程参数中）
             System.Environment.SetEnvironmentVariable("LANVEREL_AES_KEY", AesKey);
