@@ -46,9 +46,31 @@ public class SingBoxManagerTests
         await manager.StopAsync();
         Assert.Equal([VpnState.Disconnecting, VpnState.Disconnected], states[^2..]);
         Assert.False(manager.IsRunning);
+        // The home card's speeds come from here: a tunnel that ended reads zero.
+        Assert.Equal((0L, 0L, 0L, 0L), (state.Traffic.UploadBytes, state.Traffic.DownloadBytes, state.Traffic.UploadSpeed, state.Traffic.DownloadSpeed));
         await WaitUntil(() => !TunExists());
         Assert.False(TunExists());
         Assert.False(manager.IsTunAlive());
+    }
+
+    [Fact]
+    public async Task SingBoxExitWhileConnected_IsAnError_AndTrafficDropsToZero()
+    {
+        var state = new VpnStateManager();
+        using var manager = new SingBoxManager(state) { SingBoxPath = Path.Combine(StandIn.TempDir(), "sing-box") };
+        // A sing-box that ends on its own three seconds after starting.
+        File.WriteAllText(manager.SingBoxPath, $"#!/bin/sh\nexec timeout 3 '{StandInPath()}' \"$@\"\n");
+        File.SetUnixFileMode(manager.SingBoxPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        await manager.StartAsync(SingBoxConfigBuilderTests.RealityNode());
+        Assert.Equal(VpnState.Connected, state.CurrentState);
+        using (var udp = new UdpClient()) udp.Send(new byte[200], 200, "10.202.173.2", 9);
+        await WaitUntil(() => state.Traffic.UploadBytes > 0);
+        Assert.True(state.Traffic.UploadBytes > 0);
+
+        await WaitUntil(() => state.CurrentState == VpnState.Error);
+        Assert.Contains("sing-box 退出", state.ErrorMessage);
+        Assert.Equal((0L, 0L, 0L, 0L), (state.Traffic.UploadBytes, state.Traffic.DownloadBytes, state.Traffic.UploadSpeed, state.Traffic.DownloadSpeed));
     }
 
     [Fact]
