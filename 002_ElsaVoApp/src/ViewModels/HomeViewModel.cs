@@ -213,6 +213,8 @@ public partial class HomeViewModel : ObservableObject
 
         // 重新拉取配置和余额
         await InitializeAsync();
+        // Once loaded, the status shows the VPN's state again; a load error's or a ban's text stays.
+        if (StatusText == "加载中...") SyncStateFromManager();
         App.Log("HomeVM: reinitialized");
     }
 
