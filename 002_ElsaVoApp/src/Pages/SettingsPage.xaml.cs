@@ -241,13 +241,13 @@ public partial class SettingsPage : UserControl
                         if (AppDialog.ShowConfirm("需要重连",
                             "网络模式已更改，需要断开后重新连接才能生效。\n\n是否立即重连？", owner, isDanger: true))
                         {
-                            // The stop runs off the UI thread so the dialog returns at once;
+                            // The reconnect runs off the UI thread so the dialog returns at once;
                             // errors inside this task are not caught by the surrounding try.
+                            var homeVm = App.Host.Services.GetRequiredService<HomeViewModel>();
                             Task.Run(async () =>
                             {
-                                await vpnManager.StopAsync();
-                                await Task.Delay(500);
-                                App.Log("ModeRow: VPN stopped for mode change, user should reconnect");
+                                await homeVm.RestartForRulesAsync($"network mode changed to {mode}");
+                                App.Log("ModeRow: VPN reconnected for mode change");
                             });
                         }
                     }
