@@ -299,6 +299,7 @@ public partial class MemberViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(ActivationCode)) return;
         try
         {
+            RefreshResult = ""; // 先清空再设，确保相同结果也能再次提示
             IsLoading = true;
             await _authService.ActivateAsync(ActivationCode);
             ActivationCode = "";
@@ -323,6 +324,7 @@ public partial class MemberViewModel : ObservableObject
         bool hadCache = !string.IsNullOrEmpty(Uid);
         try
         {
+            RefreshResult = ""; // 先清空再设，确保相同结果也能再次提示
             IsLoading = true;
             _loaded = false;
             await LoadStatus();
