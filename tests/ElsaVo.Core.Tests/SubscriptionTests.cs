@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using ElsaVo.Core.Api;
 using ElsaVo.Core.Hosts;
@@ -44,6 +46,29 @@ public class SubscriptionTests
         Assert.Equal("激活码无效或已被使用", used.Message);
         await Assert.ThrowsAsync<ApiBusinessException>(() => client.Auth.ActivateAsync("CARD-UNKNOWN"));
         Assert.Equal(expireAt, client.Auth.ExpireAt);
+    }
+
+    [Fact]
+    public async Task Activate_WhoseResponseIsLost_IsSentOnce()
+    {
+        // A server that takes each request in and closes the connection without an answer.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var received = 0;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var socket = await listener.AcceptSocketAsync();
+                await socket.ReceiveAsync(new byte[65536]);
+                Interlocked.Increment(ref received);
+            }
+        });
+        var api = new VpnApiClient(VpnApiClient.CreateHttpClient(), $"http://{listener.LocalEndpoint}", "secret");
+
+        await Assert.ThrowsAnyAsync<Exception>(() => api.ActivateAsync("uid", "CARD-1"));
+        Assert.Equal(1, received);
+        listener.Stop();
     }
 
     [Fact]

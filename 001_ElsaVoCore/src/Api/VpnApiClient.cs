@@ -118,7 +118,8 @@ public class VpnApiClient : IVpnApiClient
         
         // Up to 5 attempts with linear backoff of 1s, 2s, 3s and 4s, so a request that keeps
         // failing waits 10 seconds in total before the last error is thrown. Auth, ban, CDN-block
-        // and business exceptions end the loop at once.
+        // and business exceptions end the loop at once, and so does any failure of a POST that may
+        // have reached the server: only one that could not connect is sent again.
         for (int attempt = 0; attempt < 5; attempt++)
         {
             try
@@ -135,6 +136,8 @@ public class VpnApiClient : IVpnApiClient
                 ex.Message.Contains("405") ||
                 ex.Message.Contains("客户端错误") ||
                 ex.Message.Contains("请求失败")) { throw; } // 4xx cannot be fixed by retry
+            catch (Exception ex) when (!method.Equals("GET", StringComparison.OrdinalIgnoreCase)
+                && ex.InnerException is not HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError }) { throw; }
             catch (HttpRequestException ex)
             {
                 lastEx = ex;
@@ -341,10 +344,11 @@ public class VpnApiClient : IVpnApiClient
         catch (HttpRequestException ex)
         {
             // The inner exception usually carries the socket or DNS cause. This wrapper is a plain
-            // Exception, so the retry loop's general catch retries it.
+            // Exception, so the retry loop's general catch retries it; it keeps ex, whose error
+            // kind tells the loop whether a POST got as far as the server.
             var detail = ex.InnerException?.Message ?? ex.Message;
 
-            throw new Exception($"网络连接失败: {detail}");
+            throw new Exception($"网络连接失败: {detail}", ex);
         }
     }
 
