@@ -118,14 +118,15 @@ public class AuthService : IAuthService
         catch { }
 
         // When user.json is missing or unreadable, the device identity is recovered from the
-        // registry, so the same deviceId survives deleting the data folder.
+        // registry, so the same deviceId survives deleting the data folder; a missing password
+        // gets a new random one, as in RegisterNewAsync.
         if (string.IsNullOrEmpty(_deviceId))
         {
             var regId = ReadRegistryValue(RegistryDeviceIdName);
             if (!string.IsNullOrEmpty(regId))
             {
                 _deviceId = regId;
-                _password = ReadRegistryValue(RegistryPasswordName);
+                _password = ReadRegistryValue(RegistryPasswordName) ?? Guid.NewGuid().ToString();
             }
         }
 
