@@ -142,9 +142,15 @@ public class VpnStateManagerTests
         state.UpdateState(VpnState.Disconnected);
         state.UpdateState(VpnState.Error, "TUN 中断");
 
+        var reconnected = new VpnStateManager();
+        reconnected.UpdateState(VpnState.Connected);
+        reconnected.UpdateState(VpnState.Disconnected);
+        reconnected.UpdateState(VpnState.Connected);
+
         await Task.Delay(1500);
         Assert.Equal([VpnState.Connected, VpnState.Error], states);
         Assert.Equal("TUN 中断", state.ErrorMessage);
+        Assert.Equal(VpnState.Connected, reconnected.CurrentState);
     }
 
     [Fact]

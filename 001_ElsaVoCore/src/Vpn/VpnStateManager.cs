@@ -72,6 +72,12 @@ public partial class VpnStateManager : ObservableObject, IVpnStateService
         StateChanged?.Invoke(value);
     }
 
+    /// <summary>A new error text while already in Error still reaches the status text.</summary>
+    partial void OnErrorMessageChanged(string value)
+    {
+        if (CurrentState == VpnState.Error) StateText = value;
+    }
+
     public void UpdateState(VpnState state, string? message = null)
     {
         // ErrorMessage must be set before CurrentState changes, because the Error branch of the
@@ -81,9 +87,11 @@ public partial class VpnStateManager : ObservableObject, IVpnStateService
             ErrorMessage = message;
         }
 
-        // 快速短路：已在 Connected 且传入仍是 Connected，不做任何动作（不消耗序号）。
+        // 快速短路：已在 Connected 且传入仍是 Connected，不改变状态，但消耗一个序号，
+        // 使待定的延迟检查不再重放此前被暂缓的断开。
         if (state == VpnState.Connected && CurrentState == VpnState.Connected)
         {
+            lock (_stateLock) { ++_stateEventSeq; }
             return;
         }
 
