@@ -40,6 +40,15 @@ public class SingBoxConfigBuilderTests
     }
 
     [Fact]
+    public void Build_Hysteria2NodeByIpWithoutServerName_StillHasTls()
+    {
+        var node = new ServerConfig { Address = "203.0.113.7", Port = 8443, Protocol = "hysteria2", Password = "pw" };
+        var proxy = JsonNode.Parse(SingBoxConfigBuilder.Build(node, NetworkMode.Global))!["outbounds"]![0]!;
+
+        Assert.True((bool)proxy["tls"]!["enabled"]!);
+    }
+
+    [Fact]
     public void Build_UnknownProtocol_Throws()
     {
         var node = RealityNode();

@@ -230,17 +230,14 @@ public static class SingBoxConfigBuilder
             outbound["obfs"] = obfs;
         }
 
-        // TLS is only added when a server name is known. Without one, the outbound carries no tls
-        // object.
-        if (!string.IsNullOrEmpty(server.ServerName))
+        // hysteria2 需要 TLS, also when no server name is known (as for TUIC, an empty one is
+        // written then).
+        outbound["tls"] = new JsonObject
         {
-            outbound["tls"] = new JsonObject
-            {
-                ["enabled"] = true,
-                ["server_name"] = server.ServerName,
-                ["insecure"] = false,
-            };
-        }
+            ["enabled"] = true,
+            ["server_name"] = server.ServerName,
+            ["insecure"] = false,
+        };
 
         return outbound;
     }
@@ -362,9 +359,9 @@ public static class SingBoxConfigBuilder
         if (!string.IsNullOrWhiteSpace(server.Address))
         {
             var serverRule = new JsonObject { ["outbound"] = "direct" };
-            if (IPAddress.TryParse(server.Address, out _))
+            if (IPAddress.TryParse(server.Address, out var ip))
             {
-                serverRule["ip_cidr"] = new JsonArray($"{server.Address}/32");
+                serverRule["ip_cidr"] = new JsonArray($"{server.Address}/{(ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? 128 : 32)}");
             }
             else
             {
