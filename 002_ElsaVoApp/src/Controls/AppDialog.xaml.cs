@@ -53,13 +53,15 @@ namespace ElsaVo.App.Controls
 
             var overlay = CreateOverlay(dialog, owner);
             dialog._overlay = overlay;
-            // Closes the overlay before completing the task, so the dialog is already gone when
-            // ShowConfirm returns its answer.
+            // Completes the task, then closes the overlay; the nested frame ends only after this
+            // handler, so the dialog is already gone when ShowConfirm returns its answer. Closing
+            // the overlay any other way answers false.
             dialog._onConfirmClosed = result =>
             {
+                tcs.TrySetResult(result);
                 overlay.Close();
-                tcs.SetResult(result);
             };
+            overlay.Closed += (_, _) => tcs.TrySetResult(false);
             overlay.Show();
             dialog.PlayEntrance();
 
