@@ -56,7 +56,7 @@ public static class DwmHelper
     [DllImport("ntdll.dll")]
     private static extern int RtlGetVersion(ref RTL_OSVERSIONINFOEXW lpVersionInformation);
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct RTL_OSVERSIONINFOEXW
     {
         public uint dwOSVersionInfoSize;
