@@ -15,8 +15,16 @@ public partial class HomePage : UserControl
         DataContext = _vm;
         _vm.PropertyChanged += OnVmPropertyChanged;
         // Repaint on load so the button reflects a state or theme change that arrived before the
-        // page was shown.
-        Loaded += (_, _) => UpdateConnectVisualState();
+        // page was shown, and attach again what an unload detached (removed first, so the first
+        // load does not attach twice).
+        Loaded += (_, _) =>
+        {
+            _vm.PropertyChanged -= OnVmPropertyChanged;
+            _vm.PropertyChanged += OnVmPropertyChanged;
+            AppTheme.ThemeChanged -= UpdateConnectVisualState;
+            AppTheme.ThemeChanged += UpdateConnectVisualState;
+            UpdateConnectVisualState();
+        };
         // Detach from the view model and the static theme event on unload; otherwise the static
         // event would keep this page alive.
         Unloaded += (_, _) => { _vm.PropertyChanged -= OnVmPropertyChanged; AppTheme.ThemeChanged -= UpdateConnectVisualState; };

@@ -37,9 +37,17 @@ public partial class SettingsPage : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        // Loaded fires again each time the page is re-added to the tree, so the view model and
-        // event wiring are set up only once.
-        if (_vm != null) return;
+        // Loaded fires again each time the page is re-added to the tree, so the view model is set
+        // up only once; a reload refreshes the member card and attaches again what Unloaded detached.
+        if (_vm != null)
+        {
+            if (_memberVm != null)
+            {
+                UpdateMemberCard();
+                _memberVm.PropertyChanged += OnMemberPropertyChanged;
+            }
+            return;
+        }
         try
         {
             _vm = App.Host.Services.GetRequiredService<SettingsViewModel>();
@@ -115,17 +123,19 @@ public partial class SettingsPage : UserControl
 
         // The timer is reused across toasts; a new toast restarts the 1800 ms countdown instead of
         // stacking timers.
-        _toastTimer ??= new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1800) };
-        // A handler is added on every call, so after several toasts several handlers run on one
-        // tick; each only stops the timer and fades out, so repeats are harmless.
-        _toastTimer.Tick += (_, _) =>
+        // Its Tick handler is added only once, when the timer is made.
+        if (_toastTimer == null)
         {
-            _toastTimer.Stop();
-            var fadeOut = new System.Windows.Media.Animation.DoubleAnimation(0, TimeSpan.FromMilliseconds(300));
-            // The fade leaves Visibility as Visible; the panel stays hit-test invisible, so the
-            // faded toast never blocks clicks.
-            ToastPanel.BeginAnimation(UserControl.OpacityProperty, fadeOut);
-        };
+            _toastTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1800) };
+            _toastTimer.Tick += (_, _) =>
+            {
+                _toastTimer.Stop();
+                var fadeOut = new System.Windows.Media.Animation.DoubleAnimation(0, TimeSpan.FromMilliseconds(300));
+                // The fade leaves Visibility as Visible; the panel stays hit-test invisible, so the
+                // faded toast never blocks clicks.
+                ToastPanel.BeginAnimation(UserControl.OpacityProperty, fadeOut);
+            };
+        }
         _toastTimer.Start();
     }
 
