@@ -340,15 +340,16 @@ public partial class HomeViewModel : ObservableObject
         }
         else if (SelectedServer is not null)
         {
-            // Start the watchdog before any await, so it is already polling while the hosts sync
-            // and start are still in progress.
-            StartConnectWatchdog();
             // Update the visuals right away. Otherwise the button keeps showing "connect" until
             // the hosts sync, which can take up to its timeout, has finished.
             ShowConnectingImmediately();
 
             // 每次连接前同步 hosts 规则（版本文件为主，失败则沿用缓存）
             await SyncHostsBeforeConnectAsync();
+            // Start the watchdog right before the start, which moves the state to Connecting at
+            // once, so it polls while the start is in progress; started before the hosts sync, a
+            // tick during a slow sync would see no connecting state and stop it.
+            StartConnectWatchdog();
             await _vpnManager.StartAsync(SelectedServer, AppNetworkMode.CurrentMode, HostsBlocklist.Domains);
 
             // Only these three error texts trigger the single retry. Any other Error state, or a
