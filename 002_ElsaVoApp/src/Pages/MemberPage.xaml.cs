@@ -446,7 +446,7 @@ public partial class MemberPage : UserControl
         });
     }
 
-    private void HandleLogout(Window owner)
+    private async void HandleLogout(Window owner)
     {
         if (!AppDialog.ShowConfirm("退出登录", "确定要退出当前账号吗？\n退出后将断开VPN连接并关闭应用，下次启动需重新登录。", owner, isDanger: true))
             return;
@@ -461,9 +461,8 @@ public partial class MemberPage : UserControl
                 if (vpnManager.IsRunning)
                 {
                     App.Log("Logout: stopping VPN...");
-                    // Not awaited; the app shuts down right after, so the stop may not finish
-                    // before exit.
-                    _ = vpnManager.StopAsync();
+                    // Awaited, so the tunnel is down before the app shuts down.
+                    await vpnManager.StopAsync();
                 }
             }
             catch (Exception ex) { App.Log("Logout: stop VPN error: " + ex.Message); }
