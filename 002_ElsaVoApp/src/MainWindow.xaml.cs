@@ -339,8 +339,9 @@ public partial class MainWindow : Window
 
         BottomNavBar.Opacity = 0;
         BottomNavBar.Visibility = System.Windows.Visibility.Visible;
+        // From 0 explicitly: the last fade-in still holds the opacity at 1, over the value set above.
         BottomNavBar.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(
-            1, TimeSpan.FromMilliseconds(200)));
+            0, 1, TimeSpan.FromMilliseconds(200)));
     }
 
     protected override void OnClosed(EventArgs e)

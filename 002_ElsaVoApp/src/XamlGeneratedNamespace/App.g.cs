@@ -83,8 +83,12 @@ private const long MaxLogSizeBytes = 10 * 1024 * 1024;
                 System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                 "ElsaVo", "app.log");
 
+        private static readonly object LogLock = new();
+
         public static void Log(string msg)
         {
+            // One writer at a time: the API client, auth and task handlers log from other threads.
+            lock (LogLock)
             try
             {
                 if (System.IO.File.Exists(LogPath) && new System.IO.FileInfo(LogPath).Length > MaxLogSizeBytes)
@@ -139,6 +143,7 @@ private const long MaxLogSizeBytes = 10 * 1024 * 1024;
 
             // 先写启动日志（确保 WPF Release 模式下也能生成 app.log）
             try {
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LogPath)!);
                 System.IO.File.WriteAllText(LogPath,
                     $"[{System.DateTime.Now:HH:mm:ss}] App starting, ExeDir={ExeDir}\n");
             } catch {}
