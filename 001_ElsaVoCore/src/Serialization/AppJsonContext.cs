@@ -6,7 +6,7 @@ namespace ElsaVo.Core.Serialization;
 
 // Source-generated System.Text.Json context.
 // ---------------------------------------------------------------
-// P2-10 [AOT]: System.Text.Json 序列化必须走 Source Generator
+// System.Text.Json 序列化必须走 Source Generator
 // 而不是反射，否则 PublishAot 模式下所有 API 调用都会抛
 // NotSupportedException「Reflection-based serialization has been
 // disabled...」。
@@ -41,7 +41,6 @@ namespace ElsaVo.Core.Serialization;
 [JsonSerializable(typeof(RemoteConfig))]
 [JsonSerializable(typeof(List<ServerConfig>))]
 [JsonSerializable(typeof(Dictionary<string, string>))]
-// P2.5 Account
 // Account (username/password + device) mode
 // 账号认证（B+H 方案）
 [JsonSerializable(typeof(AccountRegisterRequest))]
@@ -60,7 +59,7 @@ namespace ElsaVo.Core.Serialization;
 [JsonSerializable(typeof(UnbindDeviceRequest))]
 [JsonSerializable(typeof(UnbindDeviceResponse))]
 [JsonSerializable(typeof(UnbindStatusResponse))]
-// Phase 2: Google 登录 & 绑定
+// Google 登录 & 绑定
 // Google account binding (谷歌账号绑定)
 // 第三方登录
 [JsonSerializable(typeof(GoogleLoginRequest))]
