@@ -143,11 +143,10 @@ public static class ErrorReporter
             // Rotation starts only past 1 MiB.
             if (info.Length <= MaxLogSizeBytes) return;
             var all = File.ReadAllBytes(LogPath);
-            // This keeps everything but the last 256 KiB. For example, a 1.1 MiB file keeps its
-            // first ~0.85 MiB, and the cut can fall mid-line or mid-UTF-8 sequence.
-            int keep = all.Length - (int)(MaxLogSizeBytes / 4);
-            if (keep > 0)
-                File.WriteAllBytes(LogPath, all[keep..]);
+            // Only the last 256 KiB are kept, and the cut can fall mid-line or mid-UTF-8 sequence.
+            int dropped = all.Length - (int)(MaxLogSizeBytes / 4);
+            if (dropped > 0)
+                File.WriteAllBytes(LogPath, all[dropped..]);
         }
         catch
         {
