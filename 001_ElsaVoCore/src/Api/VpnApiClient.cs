@@ -166,9 +166,7 @@ public class VpnApiClient : IVpnApiClient
         // The timestamp is in Unix milliseconds and is signed together with the request, so it and
         // X-Timestamp must come from the same value.
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-        var bodyHash = payload.Length > 0
-            ? HmacSigner.Sha256Hex(payload)
-            : HmacSigner.Sha256Hex(Array.Empty<byte>());
+        var bodyHash = HmacSigner.Sha256Hex(payload);
         // The signed string is timestamp + method as passed + path + hex SHA-256 of the body
         // bytes. AbsolutePath leaves out the query string, so query parameters such as uid are not
         // covered by the signature. The method is signed with the caller's casing.
@@ -214,10 +212,10 @@ public class VpnApiClient : IVpnApiClient
             var responseBody = await response.Content.ReadAsStringAsync();
 
             // 200 OK but body is not JSON? Usually means redirect/captive portal or proxy intercept.
-            var firstChar = responseBody.TrimStart();
+            var trimmedBody = responseBody.TrimStart();
             // This only writes a diagnostic log line. Processing continues, so a non-JSON 200
             // still goes on to the challenge and HTML checks below.
-            if (response.IsSuccessStatusCode && firstChar.Length > 0 && firstChar[0] != '{' && firstChar[0] != '[')
+            if (response.IsSuccessStatusCode && trimmedBody.Length > 0 && trimmedBody[0] != '{' && trimmedBody[0] != '[')
             {
                 var diagCt = response.Content.Headers.ContentType?.ToString() ?? "-";
                 var diagBody = responseBody.Length > 100 ? responseBody.Substring(0, 100) : responseBody;

@@ -244,7 +244,7 @@ public static class SingBoxConfigBuilder
 
     private static JsonObject BuildTuicOutbound(ServerConfig server)
     {
-        var outbound = new JsonObject
+        return new JsonObject
         {
             ["type"] = "tuic",
             ["tag"] = "proxy",
@@ -261,8 +261,6 @@ public static class SingBoxConfigBuilder
                 ["insecure"] = false,
             },
         };
-
-        return outbound;
     }
 
     private static JsonObject BuildTransport(ServerConfig server)

@@ -178,8 +178,7 @@ public static class HostsBlocklist
             host = host[..port];
 
         if (host.StartsWith("*.", StringComparison.Ordinal)) host = host[2..];
-        host = host.Trim('.');
-        host = host.TrimEnd('.').ToLowerInvariant();
+        host = host.Trim('.').ToLowerInvariant();
         if (host.Length == 0) return null;
         if (IPAddress.TryParse(host, out _)) return null;
         // At least one letter rules out numeric-only hosts; 253 is the DNS name length limit.
