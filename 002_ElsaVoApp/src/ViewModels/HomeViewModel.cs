@@ -75,7 +75,7 @@ public partial class HomeViewModel : ObservableObject
     private string _statusSubtitle = "您的网络未受保护，点击按钮连接";
 
     /// <summary>
-    /// 状态语义色统一来源（FR-012.1）。
+    /// 状态语义色统一来源。
     /// 在 setter 里同步派发 OnPropertyChanged(StatusColor) 通知，避免双源。
     /// </summary>
     [ObservableProperty]
@@ -418,7 +418,7 @@ public partial class HomeViewModel : ObservableObject
     }
 
     /// <summary>
-    /// 连接前同步 hosts 规则到本地（FR-002.x），失败不阻断连接（保留旧缓存）
+    /// 连接前同步 hosts 规则到本地，失败不阻断连接（保留旧缓存）
     /// </summary>
     private async Task SyncHostsBeforeConnectAsync()
     {
@@ -437,7 +437,7 @@ public partial class HomeViewModel : ObservableObject
     }
 
     /// <summary>
-    /// 运行中更新 hosts 后重启 VPN，使 HostsPath 生效（FR-002.4）
+    /// 运行中更新 hosts 后重启 VPN，使 HostsPath 生效
     /// </summary>
     public async Task RestartForRulesAsync(string reason)
     {
@@ -481,7 +481,7 @@ public partial class HomeViewModel : ObservableObject
             _disconnectSignalHitCount = 0;
         }
 
-        // 状态文案 / 语义色映射（FR-012.1）。
+        // 状态文案 / 语义色映射。
         var (btnText, visualKind, statusText, subtitle, statusTone) = state switch
         {
             VpnState.Connected => (
