@@ -94,11 +94,11 @@ private const long MaxLogSizeBytes = 10 * 1024 * 1024;
                 if (System.IO.File.Exists(LogPath) && new System.IO.FileInfo(LogPath).Length > MaxLogSizeBytes)
                 {
                     // 日志超过上限，保留最近 1MB 后继续写入
-                    var lines = System.IO.File.ReadAllBytes(LogPath);
-                    var keep = lines.Length - 1048576;
-                    if (keep > 0)
+                    var bytes = System.IO.File.ReadAllBytes(LogPath);
+                    var dropped = bytes.Length - 1048576;
+                    if (dropped > 0)
                     {
-                        System.IO.File.WriteAllBytes(LogPath, lines[keep..]);
+                        System.IO.File.WriteAllBytes(LogPath, bytes[dropped..]);
                         System.IO.File.AppendAllText(LogPath,
                             $"[{System.DateTime.Now:HH:mm:ss}] [LOG ROTATED]\n");
                     }
