@@ -188,6 +188,17 @@ public class AuthService : IAuthService
         }
     }
 
+    /// <summary>Creates a device id and password when no device identity exists yet.</summary>
+    [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(_deviceId))]
+    private void EnsureDeviceIdentity()
+    {
+        if (string.IsNullOrEmpty(_deviceId))
+        {
+            _deviceId = GenerateDeviceId();
+            _password = Guid.NewGuid().ToString();
+        }
+    }
+
     private async Task<bool> RegisterNewAsync()
     {
         if (string.IsNullOrEmpty(_deviceId))
@@ -202,13 +213,9 @@ public class AuthService : IAuthService
             }
         }
 
-        if (string.IsNullOrEmpty(_deviceId))
-        {
-            // A device id and password are only generated when neither memory, user.json nor the
-            // registry supplied one.
-            _deviceId = GenerateDeviceId();
-            _password = Guid.NewGuid().ToString();
-        }
+        // A device id and password are only generated when neither memory, user.json nor the
+        // registry supplied one.
+        EnsureDeviceIdentity();
 
         return await DoRegisterAsync();
     }
@@ -228,11 +235,7 @@ public class AuthService : IAuthService
         }
         catch { }
 
-        if (string.IsNullOrEmpty(_deviceId))
-        {
-            _deviceId = GenerateDeviceId();
-            _password = Guid.NewGuid().ToString();
-        }
+        EnsureDeviceIdentity();
 
         return await DoRegisterAsync();
     }
@@ -429,11 +432,7 @@ public class AuthService : IAuthService
         try
         {
             // A fresh install has no device identity yet; it is created here, as for Google sign-in.
-            if (string.IsNullOrEmpty(_deviceId))
-            {
-                _deviceId = GenerateDeviceId();
-                _password = Guid.NewGuid().ToString();
-            }
+            EnsureDeviceIdentity();
             var response = await _api.RegisterAccountAsync(username, password, email, emailCode, _deviceId, null, captchaId, captchaCode);
             Uid = response.Uid;
             ExpireAt = response.ExpireAt;
@@ -461,11 +460,7 @@ public class AuthService : IAuthService
         try
         {
             // A fresh install has no device identity yet; it is created here, as for Google sign-in.
-            if (string.IsNullOrEmpty(_deviceId))
-            {
-                _deviceId = GenerateDeviceId();
-                _password = Guid.NewGuid().ToString();
-            }
+            EnsureDeviceIdentity();
             var response = await _api.LoginAccountAsync(username, password, _deviceId, null, captchaId, captchaCode);
             Uid = response.Uid;
             ExpireAt = response.ExpireAt;
@@ -556,11 +551,7 @@ public class AuthService : IAuthService
         {
             // Google sign-in may be the first contact, so a device identity is created here when
             // none exists.
-            if (string.IsNullOrEmpty(_deviceId))
-            {
-                _deviceId = GenerateDeviceId();
-                _password = Guid.NewGuid().ToString();
-            }
+            EnsureDeviceIdentity();
 
             var response = await _api.GoogleLoginAsync(idToken, nonce, _deviceId, null);
             Uid = response.Uid;
